@@ -102,7 +102,7 @@ namespace MelvoVel.UniversalEnumEditor {
         [DesignerSerializationVisibility(DesignerSerializationVisibility.Visible)]
         [Browsable(true)]
         public override int ItemHeight {
-            get { return _itemHeight; }
+            get { return _itemHeight == -1 && !DesignMode ? Font.Height + 3 : _itemHeight; }
             set {
                 if (value == _itemHeight) return;
                 _itemHeight = value < 0 ? -1 : value;
@@ -600,7 +600,7 @@ namespace MelvoVel.UniversalEnumEditor {
                 _allowItemsInsertDelete = true;
                 _displayingValue = true;
 
-                foreach (int index in CheckedIndices) { SetItemChecked(index, false); }
+                foreach (int index in CheckedIndices.Cast<int>().ToArray()) { SetItemChecked(index, false); }
 
                 if (!IsValidValue(_enum)) {
                     if (DisplayingInvalidItem()) { Items[0] = new EnumItem(_enum.ToString(), _enum); }
