@@ -725,9 +725,11 @@ namespace MelvoVel.UniversalEnumEditor {
 
         // Resets the Value to the enum's default; ResetToDefault(true) skips refreshing the list.
         private void ResetToDefault(bool suppressDisplayValue) {
-            if (_enum != null) { _enum = GetEnumDefaultValue(); }
-            if (suppressDisplayValue) return;
-            DisplayValue();
+            if (_enum == null) return;
+            bool changed = !_enum.Equals(GetEnumDefaultValue());
+            _enum = GetEnumDefaultValue();
+            if (!suppressDisplayValue) { DisplayValue(); }
+            if (changed) { OnValueChanged(); }
         }
 
         private void SetFlagsMethod() {

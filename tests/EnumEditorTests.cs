@@ -261,12 +261,21 @@ namespace MelvoVel.UniversalEnumEditor.Tests {
         [Fact]
         public void ResetToDefaultShowsZeroValue() {
             using (var form = new Form()) {
+                var empty = new EnumEditor();
+                empty.ResetToDefault();
+                Assert.Null(empty.Value);
+
                 var editor = Show(form, (Vehicles)42);
+                int changes = 0;
+                editor.ValueChanged += (sender, e) => changes++;
 
                 editor.ResetToDefault();
                 Assert.Equal(Vehicles.None, editor.Value);
                 Assert.Equal(Enum.GetNames(typeof(Vehicles)), Texts(editor));
                 Assert.Equal(new[] { 0 }, editor.CheckedIndices.Cast<int>());
+                Assert.Equal(1, changes);
+                editor.ResetToDefault();
+                Assert.Equal(1, changes);
             }
         }
     }
