@@ -451,11 +451,11 @@ namespace MelvoVel.UniversalEnumEditor {
             private static extern IntPtr SendMessage(IntPtr hwnd, uint msg, IntPtr wParam, IntPtr lParam);
 
             public static int GetItemHeight(CheckedListBox clb) {
-                return ((IntPtr)EnumEditor.NativeMethods.SendMessage(clb.Handle, 0x1A1, (IntPtr)0, (IntPtr)0)).ToInt32();
+                return SendMessage(clb.Handle, LB_GETITEMHEIGHT, (IntPtr)0, (IntPtr)0).ToInt32();
             }
 
             public static void SetItemHeight(CheckedListBox clb, int height) {
-                EnumEditor.NativeMethods.SendMessage(clb.Handle, 0x1A0, (IntPtr)0, (IntPtr)height);
+                SendMessage(clb.Handle, LB_SETITEMHEIGHT, (IntPtr)0, (IntPtr)height);
                 clb.Refresh();
             }
         }
