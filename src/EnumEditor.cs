@@ -515,10 +515,10 @@ namespace MelvoVel.UniversalEnumEditor {
                 _allowItemsInsertDelete = true;
 
                 Items.Clear();
-                var dictionary = new System.Collections.Generic.Dictionary<Enum, EnumItem>();
+                var dictionary = new Dictionary<Enum, EnumItem>();
 
-                foreach (string c in Enum.GetNames(_enumType)) {
-                    var value = (Enum)Enum.Parse(_enumType, c);
+                foreach (string name in Enum.GetNames(_enumType)) {
+                    var value = (Enum)Enum.Parse(_enumType, name);
                     if (_flags) {
                         switch (FlagsDisplayMode) {
                             case FlagsMode.ShowAllFlags:
@@ -539,11 +539,11 @@ namespace MelvoVel.UniversalEnumEditor {
 
                     if (dictionary.ContainsKey(value)) {
                         var item = dictionary[value];
-                        item.DisplayName = item.DisplayName + " / " + c;
+                        item.DisplayName = item.DisplayName + " / " + name;
                     }
-                    else { dictionary.Add(value, new EnumItem(c, value)); }
+                    else { dictionary.Add(value, new EnumItem(name, value)); }
                 }
-                foreach (var pair in dictionary.Values) { Items.Add(pair); }
+                foreach (var item in dictionary.Values) { Items.Add(item); }
                 _nameCount = Items.Count;
             }
             finally {
