@@ -392,7 +392,7 @@ namespace MelvoVel.UniversalEnumEditor {
             if (!_flags && ice.NewValue == CheckState.Unchecked) { ice.NewValue = ice.CurrentValue; }
             else {
                 var item = (EnumItem)Items[ice.Index];
-                if ((int)ice.NewValue == 0 && item.FlagValue.ToString("D") == ZeroString) { ice.NewValue = ice.CurrentValue; }
+                if (ice.NewValue == CheckState.Unchecked && item.FlagValue.ToString("D") == ZeroString) { ice.NewValue = ice.CurrentValue; }
                 else {
                     if (ice.CurrentValue == CheckState.Indeterminate && NoUncheckMaskedValues) { ice.NewValue = ice.CurrentValue; }
                     else { BeginInvoke(new MethodInvoker(() => ItemChecked(index))); }
@@ -653,7 +653,7 @@ namespace MelvoVel.UniversalEnumEditor {
         private bool HasMultipleBits(Enum flag) {
             MethodInfo getValue = _enumType.GetMethod("GetValue", BindingFlags.NonPublic | BindingFlags.Instance);
             object value = getValue.Invoke(flag, null);
-            if (value.ToString() == "0") return false;
+            if (value.ToString() == ZeroString) return false;
 
             string valueBinary;
             switch (_enumType.GetEnumUnderlyingType().Name.ToLower()) {
