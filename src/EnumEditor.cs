@@ -164,7 +164,7 @@ namespace MelvoVel.UniversalEnumEditor {
                     _enumType = value.GetType();
                     object[] attributes = _enumType.GetCustomAttributes(typeof(FlagsAttribute), false);
                     _flags = attributes.Length != 0 && attributes[0] is FlagsAttribute;
-                    _zeroIsValid = GetZeroIsValue();
+                    _zeroIsValid = GetZeroIsValid();
                     SetFlagsMethod();
                     BuildNameList();
                     _enum = value;
@@ -646,7 +646,7 @@ namespace MelvoVel.UniversalEnumEditor {
             return _enumType == null ? null : (Enum)Activator.CreateInstance(_enumType);
         }
 
-        private bool GetZeroIsValue() {
+        private bool GetZeroIsValid() {
             return Enum.IsDefined(_enumType, GetEnumDefaultValue());
         }
 
@@ -696,10 +696,10 @@ namespace MelvoVel.UniversalEnumEditor {
 
             Enum newValue;
 
-            string currentValueBinary = _enum.ToString("D");
-            string flagValueBinary = item.FlagValue.ToString("D");
+            string currentValueDecimal = _enum.ToString("D");
+            string flagValueDecimal = item.FlagValue.ToString("D");
 
-            if (flagValueBinary == ZeroString) {
+            if (flagValueDecimal == ZeroString) {
                 if (!_zeroIsValid) return;
                 newValue = GetEnumDefaultValue(); // turns the entire enum to 0x0
             }
@@ -707,7 +707,7 @@ namespace MelvoVel.UniversalEnumEditor {
                 // Flags
                 if (_flags) {
                     if (IsValidValue(_enum)) {
-                        newValue = (Enum)Enum.Parse(_enumType, _setFlags(currentValueBinary, flagValueBinary, GetItemChecked(index)));
+                        newValue = (Enum)Enum.Parse(_enumType, _setFlags(currentValueDecimal, flagValueDecimal, GetItemChecked(index)));
                     }
                     else { newValue = GetItemChecked(index) ? item.FlagValue : GetEnumDefaultValue(); }
                 }
