@@ -726,8 +726,9 @@ namespace MelvoVel.UniversalEnumEditor {
         // Resets the Value to the enum's default; ResetToDefault(true) skips refreshing the list.
         private void ResetToDefault(bool suppressDisplayValue) {
             if (_enum == null) return;
-            bool changed = !_enum.Equals(GetEnumDefaultValue());
-            _enum = GetEnumDefaultValue();
+            Enum defaultValue = GetEnumDefaultValue();
+            bool changed = !_enum.Equals(defaultValue);
+            _enum = defaultValue;
             if (!suppressDisplayValue) { DisplayValue(); }
             if (changed) { OnValueChanged(); }
         }
